@@ -1,0 +1,21 @@
+namespace CalleVia.Accounts
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Net.Http;
+    using System.Net.Http.Json;
+    using System.Text.Json;
+    using System.Text.Json.Serialization;
+    /// <summary>
+    /// Plans and Pending are not reconciled here, so callers cannot assume Pending matches any
+    /// entry in Plans. CardCombos defaults to false when omitted.
+    /// </summary>
+    public sealed record PayLinkView(string LicenseStatus, DateTimeOffset? DueAt, DateTimeOffset? ValidUntil, bool InGrace, bool CanBuy, string BlockedMessage, IReadOnlyList<PixPlanInfo> Plans, PixPaymentInfo Pending, bool CardCombos = false);
+    public sealed record AccountCheckout(string CheckoutUrl);
+    public sealed record SubscriptionCancelled(DateTimeOffset? AccessUntil);
+    public sealed record CardSwapInfo(string State, string CardLastFour, string NewCardLastFour, string CheckoutUrl, DateTimeOffset? UpdatedAt);
+    /// <summary>
+    /// Picked and SizeBytes are independent; a zero size is not rejected.
+    /// </summary>
+    public sealed record CatalogItemInfo(string ItemId, string Kind, string Title, string Text, string Category, string Voice, string Sha256, long SizeBytes, int DurationMilliseconds, bool Picked);
+}
