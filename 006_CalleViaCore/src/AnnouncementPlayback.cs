@@ -9,6 +9,12 @@ namespace CalleVia.Core;
 /// </summary>
 public sealed record AnnouncementRequest(Phrase Phrase, PlaybackOrigin Origin, bool BypassMinimumInterval = false);
 
+public interface IAnnouncementQueue
+{
+    event EventHandler<PlaybackHistoryItem>? PlaybackCompleted;
+    Task<PlaybackHistoryItem> EnqueueAsync(AnnouncementRequest request, CancellationToken cancellationToken = default);
+}
+
 /// <summary>
 /// Plays requests strictly one at a time on a single background worker; callers await their own
 /// result through a completion source.

@@ -96,7 +96,7 @@ public sealed class CatalogLibrarySync
                     item.Title,
                     item.Text,
                     category,
-                    AudioPath: fresh || current is null ? path : null,
+                    AudioSourcePath: fresh || current is null ? path : null,
                     IsActive: current?.IsActive ?? true), cancellationToken).ConfigureAwait(false);
                 // A save caused only by a fresh download still counts as updated, not added, when
                 // the phrase already existed.

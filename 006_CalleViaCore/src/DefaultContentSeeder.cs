@@ -193,7 +193,8 @@ public sealed class DefaultContentSeeder
                     defaultPhrase.Title,
                     defaultPhrase.Text,
                     defaultPhrase.Category,
-                    audioPath),
+                    audioPath,
+                    true),
                 cancellationToken).ConfigureAwait(false);
             phrasesAdded++;
         }

@@ -131,3 +131,23 @@ public sealed record DuckingRequest(
     string AudioFilePath,
     DuckingOptions Options,
     string? OutputDeviceId = null);
+
+public interface IAudioSessionController
+{
+    Task<AudioSourceSnapshot> CaptureAsync(string processName, CancellationToken cancellationToken = default);
+    Task DuckAsync(AudioSourceSnapshot snapshot, float maximumVolume, TimeSpan duration, CancellationToken cancellationToken = default);
+    Task RestoreAsync(AudioSourceSnapshot snapshot, TimeSpan duration, CancellationToken cancellationToken = default);
+}
+
+public interface IAnnouncementPlayer
+{
+    Task PlayAsync(string filePath, string? outputDeviceId = null, float volume = 0.15f, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Guarda o estado original das sessões enquanto uma locução está com o volume abaixado.</summary>
+public interface IDuckingRecoveryStore
+{
+    Task SaveAsync(AudioSourceSnapshot snapshot, CancellationToken cancellationToken = default);
+    Task<AudioSourceSnapshot?> LoadAsync(CancellationToken cancellationToken = default);
+    Task ClearAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace CalleVia.Core;
+
+public interface IDatabaseInitializer
+{
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+}

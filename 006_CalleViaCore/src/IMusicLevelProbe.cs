@@ -1,0 +1,7 @@
+namespace CalleVia.Core;
+
+public interface IMusicLevelProbe
+{
+    IReadOnlyList<MusicLevelReading> Read(string processName);
+    void SetVolume(string sessionId, float volume);
+}

@@ -1,0 +1,8 @@
+using CalleVia.Core;
+
+namespace CalleVia.Audio;
+
+public interface IAudioDeviceCatalog
+{
+    IReadOnlyList<AudioOutputDevice> ListActiveOutputs();
+}

@@ -1,0 +1,6 @@
+namespace CalleVia.Audio;
+
+public interface IAudioOutputInfo
+{
+    string GetDefaultOutputName();
+}
