@@ -15,7 +15,7 @@ public enum LicenseState
 
 public interface IAccountCache
 {
-    Task<AccountCache> LoadAsync(CancellationToken cancellationToken = default);
+    Task<AccountCache?> LoadAsync(CancellationToken cancellationToken = default);
     Task SaveAsync(AccountCache value, CancellationToken cancellationToken = default);
     Task ClearAsync(CancellationToken cancellationToken = default);
 }

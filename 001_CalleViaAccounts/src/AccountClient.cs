@@ -128,7 +128,7 @@ public sealed class AccountClient
             // Network, timeout and malformed-JSON failures keep the cached session and switch to
             // offline mode instead of signing out.
             IsOffline = true;
-            throw new AccountRequestException("Sem conexão com a conta. Os áudios locais continuam disponíveis.");
+            throw new AccountRequestException("Sem conexão com a conta. Os áudios locais continuam disponíveis.", 0);
         }
         catch (AccountRequestException)
         {

@@ -11,7 +11,7 @@ public sealed record LicenseEvaluation(
     string Message)
 {
     /// <summary>
-    /// Only Licensed and Grace allow use; every other state blocks the app.
+    /// Only Valid and OfflineGrace allow use; every other state blocks the app.
     /// </summary>
-    public bool IsUsable => State is LicenseState.Licensed or LicenseState.Grace;
+    public bool IsUsable => State is LicenseState.Valid or LicenseState.OfflineGrace;
 }

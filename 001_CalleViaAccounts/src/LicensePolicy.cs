@@ -27,7 +27,7 @@ public static class LicensePolicy
         DateTimeOffset? highestSeen = null)
     {
         if (profile is null)
-            return new(LicenseState.Blocked, null, 0, false, "Entre na conta para confirmar a licença deste computador.");
+            return new(LicenseState.Expired, null, 0, false, "Entre na conta para confirmar a licença deste computador.");
         if (profile.LicenseStatus == "courtesy")
             return new(LicenseState.Valid, null, 0, false, "Licença cortesia.");
         if (!profile.DeviceActive)

@@ -504,7 +504,7 @@ public sealed class SqliteCalleViaStore :
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         // agenda de anúncios só é aceita com o banco já na versão nova
-        if (!HasVersion2 && schedule.Kind == ScheduleKind.AdSlot)
+        if (!HasVersion2 && schedule.Kind == ScheduleKind.Distributed)
         {
             throw new InvalidOperationException(
                 "Agendas de anúncios ficam disponíveis depois da atualização do banco local.");
@@ -752,7 +752,7 @@ public sealed class SqliteCalleViaStore :
             throw new ArgumentOutOfRangeException(nameof(schedule), "A janela de funcionamento é inválida.");
         }
 
-        if (schedule.Kind == ScheduleKind.FixedTimes && schedule.FixedTimeMinutes is null)
+        if (schedule.Kind == ScheduleKind.FixedTime && schedule.FixedTimeMinutes is null)
         {
             throw new ArgumentException("Uma agenda de horário fixo precisa informar o horário.", nameof(schedule));
         }
@@ -760,7 +760,7 @@ public sealed class SqliteCalleViaStore :
         // The 0 to 1439 range applies to any kind that sets FixedTimeMinutes, while the in-window
         // check applies only to FixedTimes; the end of the window is exclusive.
         if (schedule.FixedTimeMinutes is < 0 or >= 1440
-            || (schedule.Kind == ScheduleKind.FixedTimes
+            || (schedule.Kind == ScheduleKind.FixedTime
                 && (schedule.FixedTimeMinutes < schedule.WindowStartMinutes
                     || schedule.FixedTimeMinutes >= schedule.WindowEndMinutes)))
         {
@@ -768,7 +768,7 @@ public sealed class SqliteCalleViaStore :
                 "O horário fixo precisa ficar dentro da janela de funcionamento.");
         }
 
-        if (schedule.Kind == ScheduleKind.MinimumInterval
+        if (schedule.Kind == ScheduleKind.Interval
             && schedule.IntervalMinutes is null or <= 0)
         {
             throw new ArgumentException(
@@ -776,7 +776,7 @@ public sealed class SqliteCalleViaStore :
                 nameof(schedule));
         }
 
-        if (schedule.Kind == ScheduleKind.AdSlot
+        if (schedule.Kind == ScheduleKind.Distributed
             && (string.IsNullOrWhiteSpace(schedule.Category) || schedule.IntervalMinutes is null or <= 0))
         {
             throw new ArgumentException(
