@@ -27,7 +27,7 @@ internal static class Program
             return result.State switch
             {
                 UpdateState.UpToDate => 2,
-                UpdateState.UpdateAvailable => 1,
+                UpdateState.Downloaded => 1,
                 _ => 0
             };
         }

@@ -243,7 +243,7 @@ public sealed class PendingUpdateInstaller
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log($"Não foi possível restaurar o backup: {ex.Message}"); }
     }
 
-    private void Log(string message)
+    internal void Log(string message)
     {
         try
         {
@@ -265,7 +265,7 @@ public sealed class PendingUpdateInstaller
         return System.Diagnostics.Process.Start(info) ?? throw new InvalidOperationException("O Windows não conseguiu iniciar o CalleVia.");
     }
 
-    private static Version? ReadVersion(string directory)
+    internal static Version? ReadVersion(string directory)
     {
         try
         {
@@ -284,10 +284,15 @@ public sealed class PendingUpdateInstaller
             }
             // Drops a leading v and any build metadata after '+': " v1.4.2+abc" becomes "1.4.2". A
             // pre-release suffix such as "-beta" makes TryParse fail and gives null.
-            var text = value.GetString()?.Trim().TrimStart('v', 'V').Split('+')[0];
-            return Version.TryParse(text, out var version) ? version : null;
+            return ParseVersion(value.GetString());
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return null; }
+    }
+
+    internal static Version? ParseVersion(string? value)
+    {
+        var text = value?.Trim().TrimStart('v', 'V').Split('+')[0];
+        return Version.TryParse(text, out var version) ? version : null;
     }
 
     private void EnsureInstallChild(string path) => InstallPaths.EnsureInside(_layout.InstallRoot, path);
