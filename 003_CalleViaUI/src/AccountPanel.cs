@@ -66,8 +66,8 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         if(busy)return;busy=true;
         if(!background){Actions.IsEnabled=false;ShowFeedback("Aguarde um instante","Estamos falando com a sua conta com segurança.",false,false);}
         try{await action();Render();if(success!=null)ShowFeedback(successTitle,success);}
-        catch(AccountRequestException ex){Render();ShowFeedback(ex.Message,ex.RetryAfter==null?"Você pode tentar novamente quando quiser.":"Confira a senha com atenção às letras maiúsculas e minúsculas.",error:true);}
-        finally{busy=false;Actions.IsEnabled=true;}
+        catch(AccountRequestException ex){Render();ShowFeedback(ex.Message,ex.LockedUntil==null?"Você pode tentar novamente quando quiser.":"Confira a senha com atenção às letras maiúsculas e minúsculas.",error:true);if(ex.LockedUntil is{}until)StartLockCountdown(until);}
+        finally{busy=false;Actions.IsEnabled=true;AccountSession.NotifyChanged();}
     }
     void Render()
     {
@@ -138,18 +138,18 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         if(displayedAccount!=profile.AccountId){Academy.Text=profile.AcademyName;displayedAccount=profile.AccountId;}
         SaveButton.IsEnabled=!client.IsOffline;
         var evaluation=AccountSession.Evaluate(DateTimeOffset.UtcNow);
-        LicenseText.Text=evaluation.State==LicenseState.Active?
+        LicenseText.Text=evaluation.State==LicenseState.Valid?
             profile.LicenseStatus=="trial"?"Período de teste":profile.LicenseStatus=="courtesy"?"Licença cortesia":"Assinatura ativa":
             evaluation.State==LicenseState.OfflineGrace?"Assinatura em tolerância sem internet":"Sem licença ativa";
         // The licence headline is built in layers, and later lines override earlier ones:
         // cancelled renewal, then the Pix trial, then a Pix due date already past while the
         // licence is still active.
-        if(profile.RenewalCancelled&&evaluation.State==LicenseState.Active)LicenseText.Text="Assinatura cancelada";
-        if(profile.LicenseSource=="pix-trial"&&evaluation.State==LicenseState.Active)LicenseText.Text="Teste de 7 dias no Pix";
+        if(profile.RenewalCancelled&&evaluation.State==LicenseState.Valid)LicenseText.Text="Assinatura cancelada";
+        if(profile.LicenseSource=="pix-trial"&&evaluation.State==LicenseState.Valid)LicenseText.Text="Teste de 7 dias no Pix";
         // While a Pix due date has passed but the licence is still active, the line shows both the
         // due day and the last moment announcements keep playing, for example "Licença vencida em
         // 05/03 · locução até 08/03 18:00". Otherwise the validity is appended to the headline.
-        if(profile!=null&&(profile.LicenseSource=="pix"||profile.LicenseSource=="pix-trial")&&profile.Pix is{DueAt:{}due}&&profile.ValidUntil is{}until&&due<=DateTimeOffset.UtcNow&&evaluation.State==LicenseState.Active)LicenseText.Text=$"{(profile.LicenseSource=="pix-trial"?"Teste terminou":"Licença vencida")} em {due.ToLocalTime():dd/MM} · locução até {until.ToLocalTime():dd/MM HH:mm}";
+        if(profile!=null&&(profile.LicenseSource=="pix"||profile.LicenseSource=="pix-trial")&&profile.Pix is{DueAt:{}due}&&profile.ValidUntil is{}until&&due<=DateTimeOffset.UtcNow&&evaluation.State==LicenseState.Valid)LicenseText.Text=$"{(profile.LicenseSource=="pix-trial"?"Teste terminou":"Licença vencida")} em {due.ToLocalTime():dd/MM} · locução até {until.ToLocalTime():dd/MM HH:mm}";
         else if(profile.ValidUntil is{}validUntil)LicenseText.Text+=(profile.RenewalCancelled?$" · acesso até {validUntil.ToLocalTime():dd/MM/yyyy HH:mm}":$" · validade: {validUntil.ToLocalTime():dd/MM/yyyy HH:mm}");
         // Card source, renewal not cancelled and status inactive means the card charge was not
         // approved. This state switches the card button to a highlighted "pay with another card"
@@ -276,7 +276,7 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         if(!CalleViaDialog.Ask(this,
             "Começar o teste de 7 dias no Pix?",
             "Sem cartão. Você testa com 8 áudios prontos e paga o 1º mês (R$ 9,90) quando quiser: pagando antes do fim, libera tudo na hora e o mês começa quando o teste acaba. É um teste por computador.",
-            "Começar o teste","Agora não",DialogTone.Action,icon:"\uE73E"))return;
+            "Começar o teste","Agora não",DialogTone.Action,glyph:"\uE73E"))return;
         DateTimeOffset? ends=null;
         await Run(async()=>{
             if(client.IsOffline)throw new AccountRequestException("Sem conexão com a conta. Tente de novo quando a internet voltar.",0);
@@ -483,7 +483,7 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
             cardUnpaid?"Pagar com outro cartão?":"Trocar o cartão da assinatura?",
             cardUnpaid?"O 1º mês (R$ 9,90) é cobrado agora no novo cartão, sem novo teste. Assim que o Mercado Pago aprovar, o CalleVia volta a funcionar."
             :"Seu acesso não para. O cartão atual continua valendo até o novo ser aprovado.",
-            "Cadastrar novo cartão","Agora não",DialogTone.Action,icon:"\uE8C7"))return;
+            "Cadastrar novo cartão","Agora não",DialogTone.Action,glyph:"\uE8C7"))return;
         CardSwapInfo? status=null;
         await Run(async()=>{status=await client.GetCardSwapAsync();});
         if(status==null)return;
@@ -492,7 +492,7 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         if(status.State!="pending")
         {
             var current=status.CardLastFour is{}last?$"Cartão atual final ****{last}.":"O cartão atual fica até o novo ser aprovado.";
-            if(!CalleViaDialog.Ask(this,"Confirma a troca?",current+" Vamos abrir o pagamento do novo cartão no Mercado Pago.","Sim, trocar","Voltar",DialogTone.Action,icon:"\uE8C7"))return;
+            if(!CalleViaDialog.Ask(this,"Confirma a troca?",current+" Vamos abrir o pagamento do novo cartão no Mercado Pago.","Sim, trocar","Voltar",DialogTone.Action,glyph:"\uE8C7"))return;
             await Run(async()=>{status=await client.StartCardSwapAsync();});
         }
         ShowSwap(status);
@@ -526,8 +526,8 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         }
         swapTimer.Stop();
         if(previous!="pending")return;
-        if(value?.State=="completed")CalleViaDialog.Tell(this,"Cartão trocado",value.CardLastFour is{}last?$"Final ****{last}. As próximas cobranças vão para o cartão novo.":"As próximas cobranças vão para o cartão novo.","Entendi",DialogTone.Action,icon:"\uE73E");
-        else if(value?.State=="discarded")CalleViaDialog.Tell(this,"Não deu certo com esse cartão","Seu cartão atual continua valendo. Você pode tentar outro cartão quando quiser.","Entendi",DialogTone.Danger,icon:"\uE8C7");
+        if(value?.State=="completed")CalleViaDialog.Tell(this,"Cartão trocado",value.CardLastFour is{}last?$"Final ****{last}. As próximas cobranças vão para o cartão novo.":"As próximas cobranças vão para o cartão novo.","Entendi",DialogTone.Action,glyph:"\uE73E");
+        else if(value?.State=="discarded")CalleViaDialog.Tell(this,"Não deu certo com esse cartão","Seu cartão atual continua valendo. Você pode tentar outro cartão quando quiser.","Entendi",DialogTone.Danger,glyph:"\uE8C7");
     }
 
     async void SwapTimer_Tick(object? sender,EventArgs e)
@@ -583,7 +583,7 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         // The confirmation dialog appears only when the refreshed profile reports renewal
         // cancelled, so a failed request shows only the error feedback.
         if(client.Profile?.RenewalCancelled==true)
-            CalleViaDialog.Tell(this,"Assinatura cancelada",$"Enviamos a confirmação para {client.Profile.Email}.","Entendi",DialogTone.Action,icon:"\uE73E");
+            CalleViaDialog.Tell(this,"Assinatura cancelada",$"Enviamos a confirmação para {client.Profile.Email}.","Entendi",DialogTone.Action,glyph:"\uE73E");
     }
 
     void Report_Click(object sender,RoutedEventArgs e){(Window.GetWindow(this) as MainWindow)?.ShowFeedback();}
@@ -592,7 +592,7 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
     {
         try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:contato@suporte.example?subject=Suporte%20CalleVia"){UseShellExecute=true});}
         catch(Exception ex)when(ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {CalleViaDialog.Tell(this,"Escreva para o suporte","Nosso e-mail é contato@suporte.example.","Entendi",DialogTone.Action,icon:"\uE946");}
+        {CalleViaDialog.Tell(this,"Escreva para o suporte","Nosso e-mail é contato@suporte.example.","Entendi",DialogTone.Action,glyph:"\uE946");}
     }
 
     async void Checkout_Click(object sender,RoutedEventArgs e)

@@ -30,7 +30,7 @@ public partial class App : System.Windows.Application
             argument, "--design-preview", StringComparison.OrdinalIgnoreCase)))
         {
             // Does not touch the operational file or start its services.
-            MainWindow preview = new(services: null)
+            MainWindow preview = new(viewModel: null)
             {
                 DataContext = DesignPreviewData.Create(),
             };
@@ -101,11 +101,11 @@ public partial class App : System.Windows.Application
             provider.GetRequiredService<IScheduleStore>(),
             provider.GetRequiredService<ITtsProvider>(),
             Path.Combine(CalleViaDataPaths.ApplicationDirectory, "defaults-v1.seeded"),
-            professionalAssetRoot: Path.Combine(AppContext.BaseDirectory,
+            professionalAudioDirectory: Path.Combine(AppContext.BaseDirectory,
                 "ProfessionalAudio", "v1"),
-            professionalMarkerPath: Path.Combine(CalleViaDataPaths.ApplicationDirectory,
+            professionalAudioMarkerPath: Path.Combine(CalleViaDataPaths.ApplicationDirectory,
                 "professional-audio-v1.seeded"),
-            settings: provider.GetRequiredService<ISettingsStore>()));
+            settingsStore: provider.GetRequiredService<ISettingsStore>()));
         services.AddSingleton(provider => new ScheduleTemplateService(
             provider.GetRequiredService<IScheduleStore>(),
             provider.GetRequiredService<SqliteCalleViaStore>()));

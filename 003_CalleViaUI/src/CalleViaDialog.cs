@@ -206,3 +206,10 @@ public sealed class CalleViaDialog : Window
         ?? Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)
         ?? Application.Current?.MainWindow;
 }
+
+/// <summary>Tom do diálogo: ação comum (verde-limão) ou perigo (coral).</summary>
+public enum DialogTone
+{
+    Action,
+    Danger
+}

@@ -234,7 +234,7 @@ public partial class CreationRequestPanel
             // Each play builds a new Phrase with a fresh id. The call awaits the playback result,
             // so the panel stays busy until the sample finishes or fails.
             var played = await services.GetRequiredService<CalleVia.Core.IAnnouncementQueue>().EnqueueAsync(new CalleVia.Core.AnnouncementRequest(new CalleVia.Core.Phrase(Guid.NewGuid(), item.Title, item.Text, item.Category, path, true, now, now, null), CalleVia.Core.PlaybackOrigin.Manual, true));
-            StatusText.Text = played.Result == CalleVia.Core.PlaybackResult.Completed ? "Amostra tocada; volume restaurado." : "Não foi possível tocar: " + played.Error;
+            StatusText.Text = played.Result == CalleVia.Core.PlaybackResult.Success ? "Amostra tocada; volume restaurado." : "Não foi possível tocar: " + played.Error;
         });
     }
 }

@@ -121,7 +121,7 @@ public sealed class DayHoursRow : ViewModelBase
         // The first added period starts from a 05:00 baseline, so it opens at 06:00.
         var previousClose = Periods.Count == 0
             ? 5 * 60
-            : ScheduleLibraryViewModel.ParseClock(Periods[^1].Close, "o fechamento", wrapMidnight: true);
+            : ScheduleLibraryViewModel.ParseClock(Periods[^1].Close, "o fechamento", allowEndOfDay: true);
         // The new period opens an hour after the last close and runs four hours, clamped to the
         // day: after a 22:00 close it opens 23:00 and closes 24:00; after 24:00 it opens 23:30.
         var open = Math.Min(previousClose + 60, 24 * 60 - 30);

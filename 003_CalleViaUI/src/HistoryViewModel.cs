@@ -75,9 +75,9 @@ public sealed class HistoryViewModel : ViewModelBase
     /// </summary>
     private static string Translate(PlaybackResult result) => result switch
     {
-        PlaybackResult.Completed => "Concluída",
+        PlaybackResult.Success => "Concluída",
         PlaybackResult.Skipped => "Ignorada",
-        PlaybackResult.Failed => "Falhou",
+        PlaybackResult.Error => "Falhou",
         _ => result.ToString()
     };
 }

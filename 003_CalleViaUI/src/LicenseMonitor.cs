@@ -48,7 +48,7 @@ public sealed class LicenseMonitor : IScheduleLicenseGate, IDisposable
     /// A Locked state blocks only when the licence applies to this computer.
     /// </summary>
     public string? BlockReason =>
-        AppliesToThisComputer && Current.State == LicenseState.Locked
+        AppliesToThisComputer && Current.State == LicenseState.Expired
             ? Current.Message
             : null;
 

@@ -475,7 +475,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             await History.RefreshAsync();
 
             // Any result other than Completed shows the item's error text.
-            StatusText = item.Result == PlaybackResult.Completed
+            StatusText = item.Result == PlaybackResult.Success
                 ? $"Locução “{item.PhraseTitle}” concluída; volume restaurado."
                 : $"Locução “{item.PhraseTitle}”: {item.Error}";
 

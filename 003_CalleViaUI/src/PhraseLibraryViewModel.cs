@@ -171,7 +171,7 @@ public sealed class PhraseLibraryViewModel : INotifyPropertyChanged
         {
             StatusText = "Aguardando a vez na fila de locuções…";
             var result = await _queue.EnqueueAsync(new AnnouncementRequest(SelectedPhrase, PlaybackOrigin.Manual, true));
-            StatusText = result.Result == PlaybackResult.Completed ? "Reprodução concluída e volume restaurado." : "Não foi possível reproduzir: " + result.Error;
+            StatusText = result.Result == PlaybackResult.Success ? "Reprodução concluída e volume restaurado." : "Não foi possível reproduzir: " + result.Error;
         }
         catch (Exception error) { StatusText = "Não foi possível reproduzir: " + error.Message; }
         finally { IsBusy = false; }
