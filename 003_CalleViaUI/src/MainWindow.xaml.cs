@@ -21,11 +21,17 @@ public partial class MainWindow : Window
     private readonly CreationNotifier _requestNotices;
     private int _sectionBeforeReport;
 
-    public MainWindow(MainWindowViewModel viewModel)
+    public MainWindow(MainWindowViewModel? viewModel)
     {
-        _viewModel = viewModel;
+        _viewModel = viewModel!;
 
         InitializeComponent();
+        // --design-preview: the caller sets the preview data as DataContext and nothing live is wired.
+        if (viewModel is null)
+        {
+            _requestNotices = null!;
+            return;
+        }
         DataContext = viewModel;
         Closing += OnClosing;
         StateChanged += OnStateChanged;
