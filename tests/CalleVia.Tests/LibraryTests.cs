@@ -90,4 +90,38 @@ public sealed class LibraryTests
         Assert.Equal(11, (await rig.Phrases.ListAsync()).Count);
         Assert.Equal(12, voice.Calls);
     }
+
+    [Fact]
+    public async Task BundledProfessionalAudioReplacesTheDefaultVoicesOnceAndOnlyWhenComplete()
+    {
+        await using var rig = new Rig();
+        var voice = new FakeVoice(rig.Folder.Path);
+        var bundle = Path.Combine(rig.Folder.Path, "ProfessionalAudio");
+        var marker = Path.Combine(rig.Folder.Path, "professional-audio-v1.seeded");
+        DefaultContentSeeder Seeder() => new(rig.Library, rig.Phrases, rig.Schedules, voice, Path.Combine(rig.Folder.Path, "defaults-v1.seeded"),
+            rig.Clock, bundle, marker, rig.Settings);
+        await new DefaultContentSeeder(rig.Library, rig.Phrases, rig.Schedules, voice, Path.Combine(rig.Folder.Path, "defaults-v1.seeded"), rig.Clock).SeedAsync();
+        string[] files =
+        [
+            "01-boas-vindas.mp3", "02-hidratacao-desempenho.mp3", "03-hidratacao-lembrete.mp3", "04-priorize-execucao.mp3",
+            "05-organizacao-equipamentos.mp3", "06-compartilhe-equipamento.mp3", "07-treinar-evoluir-saude.mp3", "08-siga-treino-planejado.mp3",
+            "09-acompanhe-evolucao.mp3", "10-respeite-limites.mp3", "11-higienizacao.mp3", "12-encerramento-vinte-minutos.mp3",
+            "01-boas-vindas-generico.mp3", "03-hidratacao-lembrete-generico.mp3", "07-constancia-no-treino.mp3", "12-encerramento-vinte-minutos-generico.mp3"
+        ];
+        foreach (var file in files.Skip(1)) rig.Folder.File("ProfessionalAudio/" + file, file);
+
+        var incomplete = await Assert.ThrowsAsync<InvalidOperationException>(() => Seeder().SeedAsync());
+        Assert.EndsWith("01-boas-vindas.mp3", incomplete.Message);
+        Assert.False(File.Exists(marker));
+
+        rig.Folder.File("ProfessionalAudio/" + files[0], files[0]);
+        Assert.Equal(12, (await Seeder().SeedAsync()).ProfessionalPhrasesUpgraded);
+        Assert.Equal(0, (await Seeder().SeedAsync()).ProfessionalPhrasesUpgraded);
+
+        var phrases = await rig.Phrases.ListAsync();
+        // The welcome holds today's neutral text, so it gets the generic recording.
+        Assert.Equal("01-boas-vindas-generico.mp3", File.ReadAllText(phrases.Single(phrase => phrase.Title == "Boas-vindas").AudioFilePath!));
+        Assert.Equal("11-higienizacao.mp3", File.ReadAllText(phrases.Single(phrase => phrase.Title == "Higienização").AudioFilePath!));
+        Assert.Equal(12, voice.Calls);
+    }
 }
