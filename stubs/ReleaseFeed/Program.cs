@@ -1,7 +1,7 @@
 // Stand-in for the GitHub release feed, for running CalleVia.Updater on this machine: it answers
 // the two calls the updater makes (the latest release and the download of its asset) from a
 // folder of CalleVia-<version>.zip packages, and only with the bearer token it was started with.
-// Start: dotnet run --project stubs/ReleaseFeed -- --packages <pasta> --token <token> --urls http://127.0.0.1:5080
+// Start: dotnet run --project stubs/ReleaseFeed -- --packages <pasta> --token <token> --urls http://localhost:5080
 using System.Text.RegularExpressions;
 
 var builder = WebApplication.CreateBuilder(args);
