@@ -117,9 +117,10 @@ public sealed class ReleaseUpdater : IDisposable
             return Record(Result(UpdateState.Downloaded, $"Versão {available} baixada: ela entra na próxima abertura do CalleVia.", current, available));
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException or InvalidDataException
-            or JsonException or UnauthorizedAccessException or TaskCanceledException or NotSupportedException or InvalidOperationException)
+            or JsonException or UnauthorizedAccessException or TaskCanceledException or NotSupportedException or InvalidOperationException or FormatException)
         {
-            return Record(Result(UpdateState.Failed, $"Não foi possível buscar a atualização: {exception.Message}", current, available));
+            var reason = exception is HttpRequestException { StatusCode: { } status } ? $"o serviço de versões respondeu {(int)status}." : exception.Message;
+            return Record(Result(UpdateState.Failed, $"Não foi possível buscar a atualização: {reason}", current, available));
         }
         finally
         {
