@@ -15,7 +15,7 @@ namespace CalleVia.Update;
 /// </summary>
 public sealed class ReleaseUpdater : IDisposable
 {
-    public const string FeedVariable = "CALLEVIA_RELEASES_URL";
+    private const string FeedVariable = "CALLEVIA_RELEASES_URL";
     private static readonly Uri PlaceholderFeed = new("https://releases.example/repos/callevia/callevia/");
     private readonly UpdateLayout _layout;
     private readonly PendingUpdateInstaller _installer;
@@ -52,9 +52,9 @@ public sealed class ReleaseUpdater : IDisposable
     {
         if (!File.Exists(_layout.CredentialPath))
         {
-            return Record(new UpdateResult(UpdateState.NotConfigured,
+            return Record(Result(UpdateState.NotConfigured,
                 "As atualizações não estão configuradas neste computador. Rode CalleVia.Updater.exe --configure.",
-                CurrentVersion(), "", DateTimeOffset.Now));
+                PendingUpdateInstaller.ReadVersion(_layout.CurrentDirectory), null));
         }
 
         string token;
@@ -64,9 +64,9 @@ public sealed class ReleaseUpdater : IDisposable
         }
         catch (Exception exception) when (exception is CryptographicException or IOException or UnauthorizedAccessException)
         {
-            return Record(new UpdateResult(UpdateState.Failed,
+            return Record(Result(UpdateState.Failed,
                 "A credencial de atualização não pôde ser lida. Configure de novo com --configure.",
-                CurrentVersion(), "", DateTimeOffset.Now));
+                PendingUpdateInstaller.ReadVersion(_layout.CurrentDirectory), null));
         }
         return await CheckAsync(token, cancellationToken).ConfigureAwait(false);
     }
@@ -138,8 +138,6 @@ public sealed class ReleaseUpdater : IDisposable
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
         return request;
     }
-
-    private string CurrentVersion() => PendingUpdateInstaller.ReadVersion(_layout.CurrentDirectory)?.ToString() ?? "";
 
     private static UpdateResult Result(UpdateState state, string message, Version? current, Version? available) =>
         new(state, message, current?.ToString() ?? "", available?.ToString() ?? "", DateTimeOffset.Now);
