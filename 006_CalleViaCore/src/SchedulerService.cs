@@ -120,6 +120,8 @@ public sealed class SchedulerService : IAsyncDisposable
         var plays = new List<Task>();
         foreach (var schedule in _planner.GetDue(now, schedules))
         {
+            // A schedule whose phrase was deleted has nothing to play, and the store refuses to save it.
+            if (schedule.PhraseId is null && string.IsNullOrWhiteSpace(schedule.Category)) continue;
             // Stored before playing, so the next pass does not play the same schedule again.
             await _schedules.UpsertAsync(schedule with { LastRunAt = now }, cancellationToken).ConfigureAwait(false);
             var recent = await _history.ListRecentAsync(20, cancellationToken).ConfigureAwait(false);

@@ -141,4 +141,25 @@ public sealed class SchedulerServiceTests
         Assert.Empty(rig.Player.Played);
         Assert.Contains("agenda.sem-frase", rig.LogText());
     }
+
+    [Fact]
+    public async Task ScheduleWhosePhraseWasDeletedIsPassedOverAndTheOthersStillPlay()
+    {
+        await using var rig = new Rig();
+        var spinning = await rig.PhraseAsync("Aula de spinning", "Aulas");
+        var water = await rig.PhraseAsync("Água", "Hidratação");
+        await rig.Schedules.UpsertAsync(Rig.Schedule("Frase — Aula de spinning", ScheduleKind.Interval, "", interval: 20) with { PhraseId = spinning.Id });
+        await rig.Schedules.UpsertAsync(Rig.Schedule("Hidratação", ScheduleKind.Interval, "Hidratação", interval: 30));
+        await rig.Library.DeleteAsync(spinning.Id);
+        var scheduler = Scheduler(rig);
+        SchedulerSnapshot? last = null;
+        scheduler.StatusChanged += (_, snapshot) => last = snapshot;
+
+        rig.At(9, 0);
+        await scheduler.TickAsync();
+
+        Assert.Equal([water.AudioFilePath!], rig.Player.Played);
+        Assert.NotNull(last);
+        Assert.DoesNotContain("agenda.falhou", rig.LogText());
+    }
 }
