@@ -74,7 +74,6 @@ public sealed class FakeSessions : IAudioSessionController
 {
     public List<string> Calls { get; } = [];
     public int SessionCount { get; set; } = 1;
-    public Exception? DuckError { get; set; }
     public Exception? RestoreError { get; set; }
 
     public Task<AudioSourceSnapshot> CaptureAsync(string processName, CancellationToken cancellationToken = default)
@@ -89,7 +88,7 @@ public sealed class FakeSessions : IAudioSessionController
     public Task DuckAsync(AudioSourceSnapshot snapshot, float maximumVolume, TimeSpan duration, CancellationToken cancellationToken = default)
     {
         Calls.Add($"duck:{maximumVolume}");
-        return DuckError is null ? Task.CompletedTask : Task.FromException(DuckError);
+        return Task.CompletedTask;
     }
 
     public Task RestoreAsync(AudioSourceSnapshot snapshot, TimeSpan duration, CancellationToken cancellationToken = default)
