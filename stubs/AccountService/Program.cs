@@ -133,11 +133,11 @@ api.MapPost("/feedback", async (HttpRequest request) =>
     if (kind is not (FeedbackRules.KindError or FeedbackRules.KindIdea) || text.Length is 0 or > FeedbackRules.MaximumTextCharacters)
         return Message("Escreva o relato (até 4.000 caracteres) e escolha o tipo.", 400);
     if (form.Files.Count > FeedbackRules.MaximumPhotos || form.Files.Any(photo => photo.Length > FeedbackRules.MaximumPhotoBytes))
-        return Message("Envie até 4 fotos de até 3 MB cada.", 413);
+        return Message($"Envie até {FeedbackRules.MaximumPhotos} fotos de até {FeedbackRules.MaximumPhotoBytes / (1024 * 1024)} MB cada.", 413);
     lock (account)
     {
         if (account.Reports.Count(report => report.CreatedAt > DateTimeOffset.UtcNow.AddDays(-1)) >= FeedbackRules.DailyLimit)
-            return Message("Você já enviou 10 relatos hoje. Tente amanhã.", 429);
+            return Message($"Você já enviou {FeedbackRules.DailyLimit} relatos hoje. Tente amanhã.", 429);
         var created = new FeedbackInfo((account.Reports.Count + 1).ToString(), kind, text, "sent", form.Files.Count, DateTimeOffset.UtcNow, "", null);
         account.Reports.Add(created);
         return Results.Json(created);
