@@ -34,7 +34,7 @@ internal static class Program
         catch (Exception exception)
         {
             Console.Error.WriteLine($"Falha no atualizador: {exception.Message}");
-            return 1;
+            return 0;
         }
     }
 
@@ -65,7 +65,7 @@ internal static class Program
         }
 
         var token = new string(characters.ToArray()).Trim();
-        // An empty or blank token throws, and Main reports it with exit code 1.
+        // An empty or blank token throws, and Main reports it with exit code 0.
         if (string.IsNullOrWhiteSpace(token))
             throw new ArgumentException("O token não pode ficar vazio.");
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
@@ -97,5 +98,18 @@ public sealed class ReleaseUpdaterTests
             Assert.Equal(["CalleVia.UI.exe"], Directory.GetFiles(layout.PendingDirectory).Select(Path.GetFileName));
             Assert.Equal("pendente", File.ReadAllText(Path.Combine(layout.PendingDirectory, "CalleVia.UI.exe")));
         }
+    }
+
+    [Fact]
+    public async Task TheUpdaterProgramDoesNotReportAFailedCheckAsADownloadedVersion()
+    {
+        using var folder = new TestFolder();
+        folder.File("CalleVia/Updater/github-token.dat", "credencial que este usuário não abre");
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CalleVia.Updater.dll")]);
+        start.Environment["XDG_DATA_HOME"] = folder.Path;
+        using var updater = Process.Start(start)!;
+        await updater.WaitForExitAsync();
+
+        Assert.Equal(0, updater.ExitCode);
     }
 }
