@@ -105,8 +105,9 @@ public sealed class PendingUpdateInstaller
             return false;
         }
 
-        // The old backup is removed before the swap, so only one earlier version is ever kept.
-        if (Directory.Exists(backup)) Directory.Delete(backup, recursive: true);
+        // The old backup is removed before the swap, so only one earlier version is ever kept; while
+        // current has no program the backup is the only version that opens, and it stays.
+        if (Directory.Exists(backup) && File.Exists(Path.Combine(current, "CalleVia.UI.exe"))) Directory.Delete(backup, recursive: true);
         try
         {
             if (Directory.Exists(current)) Directory.Move(current, backup);
@@ -180,12 +181,12 @@ public sealed class PendingUpdateInstaller
                         // failure does not stop the others.
                         try { process.Kill(); process.WaitForExit(5000); }
                         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
+                        process.Dispose();
                     }
                     Log("Programa aberto encerrado para aplicar a atualização.");
                     return;
                 }
-                // Process objects from each poll are disposed here. After the kill they are not
-                // disposed.
+                // Process objects from each poll are disposed here, and after the kill above.
                 foreach (var process in running) process.Dispose();
                 Thread.Sleep(300);
             }

@@ -46,6 +46,19 @@ public sealed class PendingUpdateInstallerTests
     }
 
     [Fact]
+    public void SwapWithoutACurrentProgramKeepsTheBackupThatStillOpens()
+    {
+        using var folder = new TestFolder();
+        var layout = Install(folder, null, "1.1.0");
+        folder.File("CalleVia/backup/CalleVia.UI.exe", "programa anterior");
+
+        Assert.True(new PendingUpdateInstaller(layout).TryApplyPending());
+
+        Assert.Equal("programa 1.1.0", File.ReadAllText(layout.CurrentExecutable));
+        Assert.Equal("programa anterior", File.ReadAllText(Path.Combine(layout.BackupDirectory, "CalleVia.UI.exe")));
+    }
+
+    [Fact]
     public void MissingCurrentIsRestoredFromTheBackup()
     {
         using var folder = new TestFolder();
