@@ -67,8 +67,8 @@ public sealed class AnnouncementQueue : IAnnouncementQueue, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _channel.Writer.TryComplete();
-        // Cancelling right after completing the writer means items still queued are abandoned, and
-        // their callers are left waiting.
+        // Cancelling right after completing the writer stops the worker once the channel is empty:
+        // the reader still hands over the items already queued, so their callers get their results.
         _shutdown.Cancel();
         try { await _worker.ConfigureAwait(false); }
         catch (OperationCanceledException) { }

@@ -141,10 +141,14 @@ public sealed class CatalogLibrarySync
     }
 
     /// <summary>
-    /// Distinct ids can map to the same file name, for example "a.b" and "a/b" both become "a_b".
+    /// Distinct ids can reduce to the same characters, for example "a.b" and "a/b" both become "a_b",
+    /// and Windows does not tell "A" from "a": such ids also carry their phrase id, so no two share a file.
     /// </summary>
     private static string SafeName(string itemId)
-        => new(itemId.Select(character => char.IsLetterOrDigit(character) || character is '-' or '_' ? character : '_').ToArray());
+    {
+        var name = new string(itemId.Select(character => char.IsLetterOrDigit(character) || character is '-' or '_' ? character : '_').ToArray());
+        return name == itemId && !itemId.Any(char.IsUpper) ? name : $"{name}-{PhraseIdFor(itemId):N}";
+    }
 }
 
 public interface IHistoryStore

@@ -244,9 +244,10 @@ public sealed class DefaultContentSeeder
         {
             return null;
         }
-        // A phrase with no legacy branded text always maps to its professional file, whatever its
-        // text, because no alternative recording exists.
-        if (!LegacyBrandedAudioText.TryGetValue(phraseId, out var brandedText) ||
+        var holdsDefaultText = DefaultPhrases.Any(item => item.Id == phraseId && string.Equals(item.Text, phraseText, StringComparison.Ordinal));
+        // A phrase with no legacy branded text maps to its professional file while it holds the
+        // default text, because no alternative recording exists.
+        if (!LegacyBrandedAudioText.TryGetValue(phraseId, out var brandedText) && holdsDefaultText ||
             string.Equals(brandedText, phraseText, StringComparison.Ordinal))
         {
             return professionalFileName;
@@ -255,8 +256,7 @@ public sealed class DefaultContentSeeder
         // Example: the welcome phrase holding the neutral default text gets
         // 01-boas-vindas-generico.mp3, the branded text gets 01-boas-vindas.mp3, and any other
         // text gets null.
-        return GenericAudioFiles.TryGetValue(phraseId, out var genericFileName) &&
-            DefaultPhrases.Any(item => item.Id == phraseId && string.Equals(item.Text, phraseText, StringComparison.Ordinal))
+        return GenericAudioFiles.TryGetValue(phraseId, out var genericFileName) && holdsDefaultText
             ? genericFileName
             : null;
     }

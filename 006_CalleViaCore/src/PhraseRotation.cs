@@ -29,7 +29,7 @@ public sealed class PhraseRotation
         var recentIds = recentHistory
             .Where(item => item.Result == PlaybackResult.Success)
             .Take(5)
-            .Select(item => item.PhraseId!.Value)
+            .Select(item => item.PhraseId)
             .ToHashSet();
 
         var preferred = eligible.Where(candidate => !recentIds.Contains(candidate.Id)).ToList();

@@ -115,13 +115,16 @@ public sealed class LibraryTests
         Assert.False(File.Exists(marker));
 
         rig.Folder.File("ProfessionalAudio/" + files[0], files[0]);
-        Assert.Equal(12, (await Seeder().SeedAsync()).ProfessionalPhrasesUpgraded);
+        var limits = (await rig.Phrases.ListAsync()).Single(phrase => phrase.Title == "Respeite seus limites");
+        await rig.Library.SaveAsync(new SavePhraseRequest(limits.Id, limits.Title, "Texto da academia", limits.Category, null, true));
+        Assert.Equal(11, (await Seeder().SeedAsync()).ProfessionalPhrasesUpgraded);
         Assert.Equal(0, (await Seeder().SeedAsync()).ProfessionalPhrasesUpgraded);
 
         var phrases = await rig.Phrases.ListAsync();
         // The welcome holds today's neutral text, so it gets the generic recording.
         Assert.Equal("01-boas-vindas-generico.mp3", File.ReadAllText(phrases.Single(phrase => phrase.Title == "Boas-vindas").AudioFilePath!));
         Assert.Equal("11-higienizacao.mp3", File.ReadAllText(phrases.Single(phrase => phrase.Title == "Higienização").AudioFilePath!));
+        Assert.Equal(limits.AudioFilePath, phrases.Single(phrase => phrase.Id == limits.Id).AudioFilePath);
         Assert.Equal(12, voice.Calls);
     }
 }

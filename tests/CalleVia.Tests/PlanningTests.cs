@@ -94,6 +94,7 @@ public sealed class PlanningTests
         for (var attempt = 0; attempt < 20; attempt++)
             Assert.Same(fresh, rotation.Select(schedule, [recent, fresh, inactive, other], [Played(recent)]));
         Assert.Same(recent, rotation.Select(schedule, [recent], [Played(recent)]));
+        Assert.Same(fresh, rotation.Select(schedule, [recent, fresh], [Played(recent) with { PhraseId = null }, Played(recent)]));
         Assert.Same(other, rotation.Select(schedule with { PhraseId = other.Id }, [recent, fresh, other], []));
         Assert.Null(rotation.Select(schedule with { Category = "Desafio" }, [recent, fresh, other], []));
     }
