@@ -35,8 +35,14 @@ public sealed class FileLocalLog : ILocalLog
             var cutoff = DateTime.Now.AddDays(-90);
             foreach (var file in Directory.EnumerateFiles(_logDirectory, "????-??-??.log"))
             {
-                if (File.GetLastWriteTime(file) < cutoff)
-                    File.Delete(file);
+                try
+                {
+                    if (File.GetLastWriteTime(file) < cutoff)
+                        File.Delete(file);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                }
             }
         }
         catch (IOException)
