@@ -32,8 +32,9 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
         client=AccountSession.Client;
         Loaded+=async(_,_)=>{
             // Loaded fires each time the control re-enters the visual tree. The session restore
-            // and the resume of a card swap run only the first time, but the timer restarts every
-            // time because Unloaded stops it.
+            // and the resume of a card swap run only the first time, but the timers restart every
+            // time because Unloaded stops them: the Pix poll as RenderPix decides, the swap poll
+            // while a swap is pending.
             if(!loaded){
                 loaded=true;
                 // Render runs between restore and refresh so the cached situation appears while
@@ -42,6 +43,8 @@ public partial class AccountPanel:System.Windows.Controls.UserControl
                 await ResumeSwapAsync();
             }
             timer.Start();
+            RenderPix(client.Profile);
+            if(swap?.State=="pending")swapTimer.Start();
         };
         Unloaded+=(_,_)=>{timer.Stop();pixTimer.Stop();swapTimer.Stop();};
         pixTimer.Tick+=PixTimer_Tick;

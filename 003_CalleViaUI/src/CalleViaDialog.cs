@@ -154,9 +154,9 @@ public sealed class CalleViaDialog : Window
         Content = card;
 
         AutomationProperties.SetName(this, title + ". " + message);
-        // Enter is handled in preview and closes without setting confirmed, so pressing Enter
-        // always counts as cancel, even on a focused confirm button.
-        PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Close(); } };
+        // Where confirm is not the default button (a destructive question), Enter is handled in
+        // preview and closes without setting confirmed; elsewhere the focused or default button takes it.
+        PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && !confirm.IsDefault) { e.Handled = true; Close(); } };
         // Only clicks on the scrim itself close the dialog; clicks inside the card have a
         // different original source.
         MouseLeftButtonDown += (_, e) => { if (ReferenceEquals(e.OriginalSource, this)) Close(); };

@@ -21,6 +21,8 @@ public partial class CatalogPanel : UserControl
     /// </summary>
     readonly ObservableCollection < CatalogStockRow > _stock = new();
     CatalogInfo? _catalog;
+    // The account each was fetched for: another account's rows hold that account's picks.
+    Guid? _catalogAccount, _stockAccount;
     bool _busy, _loaded;
     public CatalogPanel()
     {
@@ -68,8 +70,10 @@ public partial class CatalogPanel : UserControl
 
     async Task RefreshAsync(bool sync)
     {
-        // A refresh that arrives during another operation is dropped, not queued.
+        // A refresh that arrives during another operation is dropped, not queued; one asked for by
+        // an account change runs when that operation ends.
         if (_busy) return;
+        _loaded = true;
         if (!Client.IsSignedIn)
         {
             _catalog = null;
@@ -81,8 +85,9 @@ public partial class CatalogPanel : UserControl
         // criações personalizadas é atualizada depois.
         await Run(async () =>
         {
+            var account = Client.Profile?.AccountId;
             var catalog = await Client.GetCatalogAsync();
-            _catalog = catalog;
+            (_catalog, _catalogAccount) = (catalog, account);
             // Library sync runs only when the caller asks for it.
             if (sync) await SyncLibraryAsync(_catalog);
         });
@@ -143,6 +148,7 @@ public partial class CatalogPanel : UserControl
         {
             _busy = false;
             Render();
+            if (!_loaded && IsVisible) _ = RefreshAsync(true);
         }
     }
 
@@ -169,9 +175,10 @@ public partial class CatalogPanel : UserControl
         // usuário marcou, fazia o clique na caixinha virar um Remove/Add dentro do mesmo
         // ciclo de notificação — e o WPF envenenava o item recriado ("Items collection must
         // be empty before using ItemsSource"). A escolha local já é a verdade daqui.
-        if (_stock.Count != _catalog.Stock.Count ||
+        if (_stockAccount != _catalogAccount || _stock.Count != _catalog.Stock.Count ||
             _stock.Select(row => row.Item.ItemId).Except(_catalog.Stock.Select(item => item.ItemId)).Any())
         {
+            _stockAccount = _catalogAccount;
             _stock.Clear();
             foreach (var item in _catalog.Stock) _stock.Add(new CatalogStockRow(item));
         }
@@ -231,7 +238,7 @@ public partial class CatalogPanel : UserControl
         await Client.SavePicksAsync(_stock.Where(row => row.Picked).Select(row => row.Item.ItemId).ToList());
         // Refetching makes `_catalog` hold the saved picks, so `PicksChanged` becomes false and
         // the button shows "Escolha salva".
-        _catalog = await Client.GetCatalogAsync();
+        (_catalogAccount, _catalog) = (Client.Profile?.AccountId, await Client.GetCatalogAsync());
         await SyncLibraryAsync(_catalog);
         StatusText.Text = $"Escolha salva: {_catalog.Stock.Count(item => item.Picked)} áudio(s) prontos na aba Frases. " +
             "Para trocar, marque outros e clique em SALVAR ESCOLHA E BAIXAR de novo.";

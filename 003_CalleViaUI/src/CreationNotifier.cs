@@ -48,9 +48,8 @@ public sealed class CreationNotifier
         try
         {
             var catalog = await client.GetCatalogAsync();
-            // This must be read before anything is saved. The file is only written when some
-            // request changes, so an account with no answered requests keeps counting as a first
-            // run.
+            // This must be read before anything is saved. The first check writes the file even with
+            // nothing to record, so a request answered later is not taken for an old one.
             var firstRun = !File.Exists(_path);
             var told = Load();
             var changed = false;
@@ -65,7 +64,7 @@ public sealed class CreationNotifier
                 if (firstRun && request.Status == "delivered") continue;
                 _show(request);
             }
-            if (changed) Save(told);
+            if (changed || firstRun) Save(told);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
             or AccountRequestException or IOException or UnauthorizedAccessException or JsonException)

@@ -54,8 +54,9 @@ public partial class CreationRequestPanel
     public async Task RefreshAsync()
     {
         // Only one account call runs at a time. A refresh asked for while another call is running
-        // is dropped, not queued.
+        // is dropped, not queued; one asked for by an account change runs when that call ends.
         if (_busy) return;
+        _loaded = true;
         // When signed out, the cached catalog is discarded so one account's requests are never
         // shown under another.
         if (!AccountSession.Client.IsSignedIn) { _catalog = null; Render(); return; }
@@ -78,7 +79,7 @@ public partial class CreationRequestPanel
         catch (Exception error) when (error is HttpRequestException or TaskCanceledException)
         { StatusText.Text = "Sem conexão. O pedido não foi enviado; tente quando a internet voltar."; }
         catch (Exception) { StatusText.Text = "Não foi possível falar com a CalleVia agora. Tente de novo em instantes."; }
-        finally { _busy = false; Render(); }
+        finally { _busy = false; Render(); if (!_loaded && IsVisible) _ = RefreshAsync(); }
     }
 
     protected virtual void Render()

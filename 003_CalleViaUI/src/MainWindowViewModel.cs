@@ -342,7 +342,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             {
                 SessionSummary = "Nenhuma sessão ativa";
                 VolumeText = "—";
-                SystemStateText = _scheduler.IsPaused ? "PAUSADO" : "AGUARDANDO FONTE";
+                SystemStateText = _scheduler.IsPaused ? "PAUSADO" : IsLicenseBlocked ? "BLOQUEADO · LICENÇA" : "AGUARDANDO FONTE";
                 StatusText = MusicSourceSelection.IsAllPlayers(_settings.MusicProcessName)
                     ? "Inicie a música em qualquer player e clique em ATUALIZAR."
                     : $"Abra {_settings.MusicProcessName}, inicie a música e clique em ATUALIZAR.";
@@ -522,10 +522,12 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     /// <summary>Post async work to the UI thread without blocking the caller.</summary>
     private static void RunOnUi(Func<Task> action)
     {
+        // The async void body hands a failure to the dispatcher, whose handler logs and reports it.
+        Action run = async () => await action();
         if (System.Windows.Application.Current.Dispatcher.CheckAccess())
-            _ = action();
+            run();
         else
-            _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(action);
+            _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(run);
     }
 
     private bool SetField<T>(

@@ -409,6 +409,9 @@ public sealed class ScheduleLibraryViewModel : ViewModelBase
               + string.Join(", ", schedule.Breaks.Select(pause => FormatClock(pause.Start) + "–" + FormatClock(pause.End)))
               + ". Nada toca nesse intervalo."
             : string.Empty;
+        // The ads plan reads these breaks, so it is recomputed even when kind and window match the
+        // previous form.
+        UpdateAdsSummary();
         // The category is compared ignoring case. If the schedule's target is no longer listed,
         // SelectedTarget becomes null and SaveAsync will refuse to save.
         SelectedTarget = Targets.FirstOrDefault(target =>
