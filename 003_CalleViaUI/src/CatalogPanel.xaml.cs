@@ -87,7 +87,7 @@ public partial class CatalogPanel : UserControl
         {
             var account = Client.Profile?.AccountId;
             var catalog = await Client.GetCatalogAsync();
-            (_catalog, _catalogAccount) = (catalog, account);
+            (_catalogAccount, _catalog) = (account, catalog);
             // Library sync runs only when the caller asks for it.
             if (sync) await SyncLibraryAsync(_catalog);
         });

@@ -107,7 +107,7 @@ public sealed class PendingUpdateInstaller
 
         // The old backup is removed before the swap, so only one earlier version is ever kept; while
         // current has no program the backup is the only version that opens, and it stays.
-        if (Directory.Exists(backup) && File.Exists(Path.Combine(current, "CalleVia.UI.exe"))) Directory.Delete(backup, recursive: true);
+        if (Directory.Exists(backup) && File.Exists(_layout.CurrentExecutable)) Directory.Delete(backup, recursive: true);
         try
         {
             if (Directory.Exists(current)) Directory.Move(current, backup);

@@ -247,7 +247,7 @@ public sealed class DefaultContentSeeder
         var holdsDefaultText = DefaultPhrases.Any(item => item.Id == phraseId && string.Equals(item.Text, phraseText, StringComparison.Ordinal));
         // A phrase with no legacy branded text maps to its professional file while it holds the
         // default text, because no alternative recording exists.
-        if (!LegacyBrandedAudioText.TryGetValue(phraseId, out var brandedText) && holdsDefaultText ||
+        if ((!LegacyBrandedAudioText.TryGetValue(phraseId, out var brandedText) && holdsDefaultText) ||
             string.Equals(brandedText, phraseText, StringComparison.Ordinal))
         {
             return professionalFileName;

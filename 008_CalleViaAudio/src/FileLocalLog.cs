@@ -40,7 +40,10 @@ public sealed class FileLocalLog : ILocalLog
                     if (File.GetLastWriteTime(file) < cutoff)
                         File.Delete(file);
                 }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
                 {
                 }
             }
