@@ -82,7 +82,7 @@ public sealed class AccountClient
                     }
                     if (refusal.Reason == "unconfirmed")
                     {
-                        throw new AccountRequestException("Confirme seu e-mail antes de entrar: abra a mensagem da CalleVia e toque no link. Não encontrou? Confira o spam ou use \"Reenviar confirmação de e-mail\".", 401);
+                        throw new AccountRequestException(LoginMessages.Unconfirmed, 401);
                     }
                 }
             }
@@ -472,7 +472,7 @@ public sealed class AccountClient
             // Only the first four photos are sent, and the rest are dropped without notice. The
             // media type comes from the file extension alone: ".png" gives PNG, and anything else
             // is labelled JPEG.
-            foreach (var photo in draft.Photos.Take(4))
+            foreach (var photo in draft.Photos.Take(FeedbackRules.MaximumPhotos))
             {
                 var content = new ByteArrayContent(photo.Content);
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(

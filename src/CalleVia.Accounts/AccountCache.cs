@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace CalleVia.Accounts;
 
 public enum LicenseState

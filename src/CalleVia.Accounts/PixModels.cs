@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Net.Http.Json;
-
 namespace CalleVia.Accounts;
 
 /// <summary>Um plano de renovação pago por Pix.</summary>
