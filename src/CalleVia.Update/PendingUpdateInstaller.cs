@@ -1,8 +1,8 @@
 using System.Security.Cryptography;
-using CalleVia.Update;
 using System.Text.Json;
 
 namespace CalleVia.Update;
+
 public static class InstallPaths
 {
     public static string NormalizeRoot(string root)
