@@ -32,9 +32,7 @@ internal static partial class Program
 
             // Drops the flag and its value from the argument list; e.g.
             // ["a","--wait-pid","42","b"] becomes ["a","b"], so the app never sees them.
-            var rest = new string[(args.Length - (waitPidIdx + 2))];
-            Array.Copy(args, waitPidIdx + 2, rest, 0, rest.Length);
-            args = args[..waitPidIdx].Concat(rest).ToArray();
+            args = args[..waitPidIdx].Concat(args[(waitPidIdx + 2)..]).ToArray();
         }
 
         var installer = new PendingUpdateInstaller();
