@@ -12,7 +12,7 @@ public sealed class NAudioAnnouncementPlayer : IAnnouncementPlayer
     public async Task PlayAsync(
         string filePath,
         string? outputDeviceId = null,
-        float volume = 0.15f,
+        float volume = DuckingOptions.DefaultAnnouncementVolume,
         CancellationToken cancellationToken = default)
     {
         using var enumerator = new MMDeviceEnumerator();

@@ -141,7 +141,7 @@ public interface IAudioSessionController
 
 public interface IAnnouncementPlayer
 {
-    Task PlayAsync(string filePath, string? outputDeviceId = null, float volume = 0.15f, CancellationToken cancellationToken = default);
+    Task PlayAsync(string filePath, string? outputDeviceId = null, float volume = DuckingOptions.DefaultAnnouncementVolume, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Guarda o estado original das sessões enquanto uma locução está com o volume abaixado.</summary>

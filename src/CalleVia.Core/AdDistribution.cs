@@ -1,6 +1,6 @@
 namespace CalleVia.Core;
 
-/// <summary>Entrada de anúncio com a meta diária de reproduções (CAD-117).</summary>
+/// <summary>Entrada de anúncio com a meta diária de reproduções.</summary>
 public sealed record AdEntry(Guid PhraseId, int DailyPlays);
 
 /// <summary>Um horário planejado de anúncio.</summary>
@@ -8,7 +8,7 @@ public sealed record AdSlot(DateTimeOffset At, Guid PhraseId);
 
 /// <summary>
 /// Calcula um plano de distribuição de anúncios dentro da janela aberta do dia.
-/// A meta diária de cada anúncio vira locuções distribuídas em espaçamento igual (CAD-117).
+/// A meta diária de cada anúncio vira locuções distribuídas em espaçamento igual.
 /// </summary>
 public static class AdDistribution
 {
@@ -56,7 +56,7 @@ public static class AdDistribution
 
     /// <summary>
     /// Horários espaçados igualmente pela janela; cada anúncio recebe suas
-    /// vezes ao dia, rodando para o dia não repetir a ordem (CAD-108).
+    /// vezes ao dia, rodando para o dia não repetir a ordem.
     /// </summary>
     public static IReadOnlyList<AdSlot> PlanDay(
         DateTimeOffset day,
@@ -66,7 +66,7 @@ public static class AdDistribution
         PlanDay(day, [new MinuteRange(windowStartMinutes, windowEndMinutes)], ads);
 
     /// <summary>
-    /// Como PlanDay, mas sobre a lista de horários abertos (CAD-213): os espaçamentos
+    /// Como PlanDay, mas sobre a lista de horários abertos: os espaçamentos
     /// são medidos só em tempo aberto, então intervalo de almoço não vira lacuna nem acúmulo.
     /// </summary>
     public static IReadOnlyList<AdSlot> PlanDay(
@@ -103,7 +103,7 @@ public static class AdDistribution
             .ThenBy(item => item.Priority)
             .ToList();
 
-        // CAD-295: para o mesmo anúncio não tocar duas vezes seguidas, escolhe o próximo
+        // Para o mesmo anúncio não tocar duas vezes seguidas, escolhe o próximo
         // candidato cujo anúncio difere do anterior; não havendo outro, segue com o primeiro.
         // O desempate continua a rotação diária, então o primeiro do dia ainda gira.
         var remaining = new List<Guid>(plays);
@@ -152,7 +152,7 @@ public static class AdDistribution
 
     /// <summary>
     /// Próximo anúncio devido: o mais antigo entre as vezes passadas que ainda faltam,
-    /// medidas cada anúncio pela sua própria contagem (CAD-118).
+    /// medidas cada anúncio pela sua própria contagem.
     /// </summary>
     public static AdSlot? NextPending(
         DateTimeOffset now,

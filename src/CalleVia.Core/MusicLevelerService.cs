@@ -3,7 +3,6 @@ namespace CalleVia.Core;
 /// <summary>Âncora: nivela exclusivamente fora dos turnos; retenções apenas se acumulam.</summary>
 public sealed class MusicLevelerService : IMusicLeveler, IAsyncDisposable
 {
-    const string AllPlayers = "__all_players__";
     static readonly TimeSpan Interval = TimeSpan.FromMilliseconds(100);
     static readonly TimeSpan ErrorLogInterval = TimeSpan.FromMinutes(10);
 
@@ -20,7 +19,7 @@ public sealed class MusicLevelerService : IMusicLeveler, IAsyncDisposable
     DateTimeOffset _lastErrorLog = DateTimeOffset.MinValue;
     volatile bool _enabled;
     volatile Func<bool> _canRun = () => true;
-    volatile string _processName = AllPlayers;
+    volatile string _processName = MusicSourceSelection.AllPlayers;
 
     public MusicLevelerService(IMusicLevelProbe probe, ILocalLog log, TimeProvider? time = null)
     {
@@ -39,7 +38,7 @@ public sealed class MusicLevelerService : IMusicLeveler, IAsyncDisposable
     {
         get => _processName;
         // A blank name selects every player.
-        set => _processName = string.IsNullOrWhiteSpace(value) ? AllPlayers : value;
+        set => _processName = string.IsNullOrWhiteSpace(value) ? MusicSourceSelection.AllPlayers : value;
     }
 
     public void Start() => _loop ??= Task.Run(RunAsync);

@@ -2,7 +2,7 @@ namespace CalleVia.Core;
 
 /// <summary>
 /// Processo cujo áudio toca a música de fundo.
-/// All Players = CAD-279: qualquer aplicativo que toque música.
+/// AllPlayers: qualquer aplicativo que toque música.
 /// </summary>
 public static class MusicSourceSelection
 {

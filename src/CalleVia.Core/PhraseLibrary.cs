@@ -69,7 +69,7 @@ public sealed class PhraseLibrary
             request.IsActive,
             existing?.CreatedAt ?? now,
             now,
-            PhraseCategories.IsAds(request.Category) ? request.DailyPlays ?? existing?.DailyPlays ?? 3 : null
+            PhraseCategories.IsAds(request.Category) ? request.DailyPlays ?? existing?.DailyPlays ?? AdDistribution.DefaultDailyPlays : null
         );
         await phraseStore.UpsertAsync(phrase, cancellationToken).ConfigureAwait(false);
         return phrase;

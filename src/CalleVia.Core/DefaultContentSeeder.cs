@@ -175,57 +175,57 @@ public sealed class DefaultContentSeeder
         var schedulesAdded = 0;
         if (!wasAlreadyApplied)
         {
-        var existingPhrases = await _phrases.ListAsync(cancellationToken).ConfigureAwait(false);
-        var existingPhraseIds = existingPhrases
-            .Select(item => item.Id)
-            .ToHashSet();
+            var existingPhrases = await _phrases.ListAsync(cancellationToken).ConfigureAwait(false);
+            var existingPhraseIds = existingPhrases
+                .Select(item => item.Id)
+                .ToHashSet();
 
-        foreach (var defaultPhrase in DefaultPhrases.Where(item => !existingPhraseIds.Contains(item.Id)))
-        {
-            // A bundled recording that matches the text is preferred. Otherwise speech is
-            // generated, which also happens when no professional directory is configured or the
-            // file is absent.
-            var audioPath = GetProfessionalAudioPath(defaultPhrase.Id, defaultPhrase.Text) ??
-                await _tts.GenerateSpeechAsync(defaultPhrase.Text, cancellationToken).ConfigureAwait(false);
-            await _library.SaveAsync(
-                new SavePhraseRequest(
-                    defaultPhrase.Id,
-                    defaultPhrase.Title,
-                    defaultPhrase.Text,
-                    defaultPhrase.Category,
-                    audioPath,
-                    true),
-                cancellationToken).ConfigureAwait(false);
-            phrasesAdded++;
-        }
-
-        // Without a settings store or configured business hours, no schedules are created and
-        // schedulesAdded stays 0.
-        var hours = _settings is null
-            ? null
-            : (await _settings.LoadAsync(cancellationToken).ConfigureAwait(false)).BusinessHours;
-        if (hours is not null)
-        {
-            var templates = new ScheduleTemplateService(_schedules, timeProvider: _timeProvider);
-            // Existing templates are left as they are, so the operator's schedules are never
-            // replaced by ones derived from business hours.
-            if (!await templates.HasTemplatesAsync(cancellationToken).ConfigureAwait(false))
+            foreach (var defaultPhrase in DefaultPhrases.Where(item => !existingPhraseIds.Contains(item.Id)))
             {
-                var applied = await templates.ApplyAsync(hours, cancellationToken).ConfigureAwait(false);
-                schedulesAdded = applied.Added.Count;
+                // A bundled recording that matches the text is preferred. Otherwise speech is
+                // generated, which also happens when no professional directory is configured or the
+                // file is absent.
+                var audioPath = GetProfessionalAudioPath(defaultPhrase.Id, defaultPhrase.Text) ??
+                    await _tts.GenerateSpeechAsync(defaultPhrase.Text, cancellationToken).ConfigureAwait(false);
+                await _library.SaveAsync(
+                    new SavePhraseRequest(
+                        defaultPhrase.Id,
+                        defaultPhrase.Title,
+                        defaultPhrase.Text,
+                        defaultPhrase.Category,
+                        audioPath,
+                        true),
+                    cancellationToken).ConfigureAwait(false);
+                phrasesAdded++;
             }
-        }
 
-        // GetFullPath lets a bare file name resolve to the current directory, so CreateDirectory
-        // always receives a real path.
-        var markerDirectory = Path.GetDirectoryName(Path.GetFullPath(_markerFilePath));
-        if (!string.IsNullOrWhiteSpace(markerDirectory))
-        {
-            Directory.CreateDirectory(markerDirectory);
-        }
-        // Written only after phrases and schedules succeed. If an earlier step throws, the next
-        // run repeats seeding, and that is harmless because existing ids are skipped.
-        await File.WriteAllTextAsync(_markerFilePath, "CalleVia · conteúdo inicial v1", cancellationToken).ConfigureAwait(false);
+            // Without a settings store or configured business hours, no schedules are created and
+            // schedulesAdded stays 0.
+            var hours = _settings is null
+                ? null
+                : (await _settings.LoadAsync(cancellationToken).ConfigureAwait(false)).BusinessHours;
+            if (hours is not null)
+            {
+                var templates = new ScheduleTemplateService(_schedules, timeProvider: _timeProvider);
+                // Existing templates are left as they are, so the operator's schedules are never
+                // replaced by ones derived from business hours.
+                if (!await templates.HasTemplatesAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    var applied = await templates.ApplyAsync(hours, cancellationToken).ConfigureAwait(false);
+                    schedulesAdded = applied.Added.Count;
+                }
+            }
+
+            // GetFullPath lets a bare file name resolve to the current directory, so CreateDirectory
+            // always receives a real path.
+            var markerDirectory = Path.GetDirectoryName(Path.GetFullPath(_markerFilePath));
+            if (!string.IsNullOrWhiteSpace(markerDirectory))
+            {
+                Directory.CreateDirectory(markerDirectory);
+            }
+            // Written only after phrases and schedules succeed. If an earlier step throws, the next
+            // run repeats seeding, and that is harmless because existing ids are skipped.
+            await File.WriteAllTextAsync(_markerFilePath, "CalleVia · conteúdo inicial v1", cancellationToken).ConfigureAwait(false);
         }
 
         // Runs on every call, independent of the first-run marker; its own marker limits the

@@ -16,14 +16,14 @@ public sealed record AppSettings(
     bool StartMinimized,
     bool StartSchedulingAutomatically,
     BusinessHours? BusinessHours = null,
-    float AnnouncementVolume = 0.15f,
+    float AnnouncementVolume = DuckingOptions.DefaultAnnouncementVolume,
     bool MusicLevelerEnabled = false)
 {
     /// <summary>
     /// Shared instance; since records are immutable, derive changes with a "with" expression.
     /// </summary>
     public static AppSettings Default { get; } = new(
-        MusicProcessName: "__all_players__",
+        MusicProcessName: MusicSourceSelection.AllPlayers,
         OutputDeviceId: null,
         DuckVolume: 0.18f,
         FadeDownMilliseconds: 800,

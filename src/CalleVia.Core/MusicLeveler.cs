@@ -114,8 +114,8 @@ public sealed class MusicLeveler
     static double Smooth(double? current, double value, double seconds, double window)
         => current is null ? value : current.Value + (value - current.Value) * (1 - Math.Exp(-seconds / window));
     static double PowerToDb(double? power) => 10 * Math.Log10(Math.Max(power ?? 0, 1e-12));
-    static double GainToDb(double gain) => ShortWindowSeconds * Math.Log10(Math.Max(gain, 1e-6));
-    static double DbToGain(double db) => Math.Pow(10, db / ShortWindowSeconds);
+    static double GainToDb(double gain) => 20 * Math.Log10(Math.Max(gain, 1e-6));
+    static double DbToGain(double db) => Math.Pow(10, db / 20);
 
     sealed class SessionState(float volume)
     {

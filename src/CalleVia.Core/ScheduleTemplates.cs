@@ -78,7 +78,7 @@ public static class ScheduleTemplates
             }
             Interval(Hydration, "Hidratação", ScheduleKind.Interval, "Hidratação", HydrationIntervalMinutes, 15, 15);
             Interval(Guidance, "Orientações", ScheduleKind.Interval, "Avisos", GuidanceIntervalMinutes, 30, 30);
-            Interval(Ads, "Anúncios", ScheduleKind.Distributed, "Anúncios", AdsFallbackIntervalMinutes, 10, 30);
+            Interval(Ads, "Anúncios", ScheduleKind.Distributed, PhraseCategories.Ads, AdsFallbackIntervalMinutes, AdDistribution.OpeningMarginMinutes, AdDistribution.ClosingMarginMinutes);
             if (!group.AllDay)
             {
                 // Closing plays 20 minutes before the end; with closing 1320 that is minute 1300.

@@ -1,7 +1,7 @@
 namespace CalleVia.Core;
 
 /// <summary>
-/// Opcional (CAD-272): pausa o nivelador de volume enquanto uma locução toca. Sem isso,
+/// Opcional: pausa o nivelador de volume enquanto uma locução toca. Sem isso,
 /// o nivelador veria a queda imposta pelo ducking como "o Spotify abaixou sozinho" e
 /// puxaria o volume de volta, anulando o ducking.
 /// </summary>
@@ -47,7 +47,7 @@ public sealed class AudioDuckingService
 
         try
         {
-            // CAD-272: o nivelador fica pausado durante toda a locução; senão a queda que o
+            // O nivelador fica pausado durante toda a locução; senão a queda que o
             // ducking aplica na música seria lida como música baixa demais,
             // e o nivelador puxaria o volume de volta justamente sob a locução.
             await using var levelerPause = await SuspendLevelerAsync(cancellationToken).ConfigureAwait(false);
