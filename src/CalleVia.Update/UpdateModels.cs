@@ -51,7 +51,7 @@ public sealed record UpdateLayout(string InstallRoot, string DataRoot)
         {
             installRoot = current.Parent?.FullName;
         }
-        else if (File.Exists(Path.Combine(current.FullName, "CalleVia.Launcher.exe")) ||
+        else if (File.Exists(Path.Combine(current.FullName, LauncherRefresher.LauncherFile)) ||
                  Directory.Exists(Path.Combine(current.FullName, "current")))
         {
             installRoot = current.FullName;

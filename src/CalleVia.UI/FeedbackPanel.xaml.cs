@@ -67,7 +67,7 @@ public partial class FeedbackPanel : UserControl
     }
 
     private void FeedbackText_Changed(object sender, TextChangedEventArgs e) =>
-        TextCounter.Text = $"{FeedbackText.Text.Length}/4000";
+        TextCounter.Text = $"{FeedbackText.Text.Length}/{FeedbackRules.MaximumTextCharacters}";
 
     public async Task RefreshAsync()
     {
@@ -95,7 +95,7 @@ public partial class FeedbackPanel : UserControl
         SendButton.IsEnabled = signedIn && !_busy;
         // The limit of 4 photos is enforced here, in AddFiles, in PasteFromClipboard and in the
         // Ctrl+V handler. All of them must change together.
-        var space = _photos.Count < 4 && !_busy;
+        var space = _photos.Count < FeedbackRules.MaximumPhotos && !_busy;
         AddPhotosButton.IsEnabled = ScreenButton.IsEnabled = PasteButton.IsEnabled = space;
     }
 
@@ -119,7 +119,7 @@ public partial class FeedbackPanel : UserControl
         var brush = Application.Current?.TryFindResource(key) as Brush ?? Brushes.Transparent;
         // Builds the photo suffix: 0 gives nothing, 1 gives " · 1 foto", and 3 gives " · 3 fotos".
         var photos = report.PhotoCount switch { 0 => "", 1 => " · 1 foto", _ => $" · {report.PhotoCount} fotos" };
-        return new(report.Kind == "erro" ? "Algo deu errado" : "Ideia", status, brush,
+        return new(report.Kind == FeedbackRules.KindError ? "Algo deu errado" : "Ideia", status, brush,
             $"#{report.ReportId} · {Local(report.CreatedAt)}{photos}", report.Text,
             !string.IsNullOrWhiteSpace(report.Reply), "Resposta da CalleVia" + (report.RepliedAt is { } replied ? " · " + Local(replied) : ""),
             report.Reply ?? "");
@@ -144,7 +144,7 @@ public partial class FeedbackPanel : UserControl
         StatusText.Text = _photos.Count > 0 ? "Enviando o texto e as fotos…" : "Enviando…";
         try
         {
-            var draft = new FeedbackDraft(IsError ? "erro" : "ideia", message, ProgramDetails(),
+            var draft = new FeedbackDraft(IsError ? FeedbackRules.KindError : FeedbackRules.KindIdea, message, ProgramDetails(),
                 IncludeLog.IsChecked == true ? await Task.Run(ReadRecentLog) : null,
                 _photos.Select(photo => new FeedbackPhoto(photo.FileName, photo.Content)).ToList());
             var created = await AccountSession.Client.SendFeedbackAsync(draft);
@@ -198,7 +198,7 @@ public partial class FeedbackPanel : UserControl
             var all = text.ToString();
             // Keeps the last 60000 characters, so the newest lines survive and the older ones at
             // the start are cut off.
-            return all.Length <= 60000 ? all : all[^60000..];
+            return all.Length <= FeedbackRules.MaximumLogCharacters ? all : all[^FeedbackRules.MaximumLogCharacters..];
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return null; }
     }
@@ -221,7 +221,7 @@ public partial class FeedbackPanel : UserControl
         {
             // Stops once 4 photos are attached. The remaining paths are skipped without being
             // reported as failures.
-            if (_photos.Count >= 4)
+            if (_photos.Count >= FeedbackRules.MaximumPhotos)
             {
                 StatusText.Text = "Cabem até 4 fotos.";
                 return;
@@ -291,7 +291,7 @@ public partial class FeedbackPanel : UserControl
         {
             if (System.Windows.Clipboard.ContainsImage() && System.Windows.Clipboard.GetImage() is { } image)
             {
-                if (_photos.Count >= 4)
+                if (_photos.Count >= FeedbackRules.MaximumPhotos)
                 {
                     StatusText.Text = "Cabem até 4 fotos.";
                     // Returns true even when nothing was added, so the caller does not overwrite
@@ -317,7 +317,7 @@ public partial class FeedbackPanel : UserControl
         // Only Ctrl+V with room for a photo is intercepted. The event stays unhandled unless an
         // image or file list was actually taken, so an ordinary text paste still reaches the
         // TextBox.
-        if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && !_busy && _photos.Count < 4)
+        if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && !_busy && _photos.Count < FeedbackRules.MaximumPhotos)
         {
             var clipboard = false;
             try { clipboard = System.Windows.Clipboard.ContainsImage() || System.Windows.Clipboard.ContainsFileDropList(); }
@@ -388,9 +388,9 @@ public static class FeedbackImages
     public static BitmapSource Shrink(BitmapSource source)
     {
         var largest = Math.Max(source.PixelWidth, source.PixelHeight);
-        if (largest > 1920)
+        if (largest > FeedbackRules.PhotoMaximumPixels)
         {
-            var scale = 1920.0 / largest;
+            var scale = (double)FeedbackRules.PhotoMaximumPixels / largest;
             source = new TransformedBitmap(source, new ScaleTransform(scale, scale));
         }
         var shrunk = new FormatConvertedBitmap(source, PixelFormats.Bgr24, null, 0);
@@ -406,12 +406,12 @@ public static class FeedbackImages
     /// </summary>
     public static (byte[] Content, string Extension) Encode(BitmapSource image, bool screenshot)
     {
-        if (screenshot && Save(new PngBitmapEncoder(), image) is { } png && png.Length <= 3 * 1024 * 1024)
+        if (screenshot && Save(new PngBitmapEncoder(), image) is { } png && png.Length <= FeedbackRules.MaximumPhotoBytes)
             return (png, ".png");
         foreach (var quality in new[] { 85, 70, 55 })
         {
             var jpeg = Save(new JpegBitmapEncoder { QualityLevel = quality }, image);
-            if (jpeg.Length <= 3 * 1024 * 1024) return (jpeg, ".jpg");
+            if (jpeg.Length <= FeedbackRules.MaximumPhotoBytes) return (jpeg, ".jpg");
         }
         throw new InvalidOperationException("Foto grande demais mesmo reduzida.");
     }

@@ -22,7 +22,7 @@ public sealed class PhraseLibraryViewModel : INotifyPropertyChanged
     private string _statusText = "Cadastre a primeira frase da biblioteca.";
     private bool _isActive = true;
     private bool _isTextEditable = true;
-    private int _dailyPlays = 3;
+    private int _dailyPlays = AdDistribution.DefaultDailyPlays;
 
     public PhraseLibraryViewModel(PhraseLibrary library, IAnnouncementQueue queue)
     {
@@ -81,7 +81,7 @@ public sealed class PhraseLibraryViewModel : INotifyPropertyChanged
         "Desafio" => "Desafios e eventos internos para engajar os alunos.",
         "Avisos" => "Recados da rotina: aulas, manutenção, regras da casa.",
         "Horários" => "Abertura, fechamento e horários especiais (feriados).",
-        "Anúncios" => "Anúncio de parceiro pago: escolha quantas vezes ao dia ele toca.",
+        PhraseCategories.Ads => "Anúncio de parceiro pago: escolha quantas vezes ao dia ele toca.",
         _ => "O que não se encaixa nas outras categorias.",
     };
 
@@ -183,7 +183,7 @@ public sealed class PhraseLibraryViewModel : INotifyPropertyChanged
         Title = string.Empty;
         Text = string.Empty;
         SelectedCategory = "Outros";
-        DailyPlays = 3;
+        DailyPlays = AdDistribution.DefaultDailyPlays;
         _pendingAudioPath = null;
         AudioFileText = "Nenhum áudio escolhido";
         IsActive = true;
@@ -211,7 +211,7 @@ public sealed class PhraseLibraryViewModel : INotifyPropertyChanged
         Title = phrase.Title;
         Text = phrase.Text;
         SelectedCategory = phrase.Category;
-        DailyPlays = phrase.DailyPlays ?? 3;
+        DailyPlays = phrase.DailyPlays ?? AdDistribution.DefaultDailyPlays;
         // Selecting a phrase points the pending audio at its current file, so saving without
         // choosing new audio sends the same path again.
         _pendingAudioPath = phrase.AudioFilePath;

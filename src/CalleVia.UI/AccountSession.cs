@@ -105,17 +105,17 @@ public static class AccountSession
     {
         // Both clients share this handler, so the no-redirect setting applies to all account
         // traffic.
-        var handlerMain = new HttpClientHandler { AllowAutoRedirect = false };
+        var handler = new HttpClientHandler { AllowAutoRedirect = false };
 
-        var control = new HttpClient(handlerMain)
+        var control = new HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(15)
         };
-        control.DefaultRequestHeaders.Add("X-CalleVia-Device", DeviceId());
+        control.DefaultRequestHeaders.Add(DeviceHeaders.Id, DeviceId());
         // Escaped because the machine name may contain characters that a header value cannot
         // carry.
-        control.DefaultRequestHeaders.Add("X-CalleVia-Device-Name", Uri.EscapeDataString(Environment.MachineName));
-        control.DefaultRequestHeaders.Add("X-CalleVia-Version", typeof(AccountSession).Assembly.GetName().Version?.ToString(3) ?? "");
+        control.DefaultRequestHeaders.Add(DeviceHeaders.Name, Uri.EscapeDataString(Environment.MachineName));
+        control.DefaultRequestHeaders.Add(DeviceHeaders.Version, typeof(AccountSession).Assembly.GetName().Version?.ToString(3) ?? "");
 
         if (!Uri.TryCreate(Environment.GetEnvironmentVariable("CALLEVIA_ACCOUNT_ORIGIN"), UriKind.Absolute, out var origin)
             || origin.Scheme != "https"
@@ -132,7 +132,7 @@ public static class AccountSession
 
         // disposeHandler false leaves the shared handler usable by the control client. The
         // 2-minute timeout is for transfers, against 15 seconds for control calls.
-        var transferHandler = new HttpClient(handlerMain, disposeHandler: false)
+        var transfers = new HttpClient(handler, disposeHandler: false)
         {
             Timeout = TimeSpan.FromMinutes(2)
         };
@@ -140,13 +140,13 @@ public static class AccountSession
         // Copied so transfer requests carry the same device and version headers.
         foreach (var header in control.DefaultRequestHeaders)
         {
-            transferHandler.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
+            transfers.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
         }
 
         return new AccountClient(
             control,
             new Data.ProtectedAccountCache(cachePath),
             origin,
-            transferHandler);
+            transfers);
     }
 }

@@ -10,7 +10,7 @@ namespace CalleVia.UI;
 public partial class AccountPanel:System.Windows.Controls.UserControl
 {
     /// <summary>
-    /// Light salmon text is used for warnings on the dark licence card, and line 149 swaps it back
+    /// Light salmon text is used for warnings on the dark licence card, and Render swaps it back
     /// to the default brush.
     /// </summary>
     static readonly System.Windows.Media.SolidColorBrush WarningOnDark=new(System.Windows.Media.Color.FromRgb(0xFF,0xB4,0xA8));

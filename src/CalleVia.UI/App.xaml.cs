@@ -38,26 +38,26 @@ public partial class App : System.Windows.Application
             preview.Show();
             return;
         }
-        // Initial ownership is requested atomically; ownsHub is false when another copy in the
+        // Initial ownership is requested atomically; isFirstCopy is false when another copy in the
         // same session already holds the mutex. The field keeps the mutex referenced for the life
         // of the process so the name stays claimed.
-        _singleInstance = new Mutex(true, @"Local\CalleVia.SingleInstance", out bool ownsHub);
+        _singleInstance = new Mutex(true, @"Local\CalleVia.SingleInstance", out bool isFirstCopy);
         // Everything below this check builds services and opens the local database, so a second
         // copy must leave before any of it runs.
-        if (!ownsHub)
+        if (!isFirstCopy)
         {
-            // The hub is already running: answer with the single
-            // "show yourself" vote and leave without constructing a thing.
+            // Another copy is already running: ask it to show itself
+            // and leave without constructing a thing.
             // `--minimized` is the Windows login starter knocking: the running
             // copy belongs in the tray, so there is nothing to
             // surface. A person's second launch still means "show me".
             if (!e.Args.Any(argument => string.Equals(
                     argument, "--minimized", StringComparison.OrdinalIgnoreCase))
-                && EventWaitHandle.TryOpenExisting(@"Local\CalleVia.Show", out EventWaitHandle? vote))
+                && EventWaitHandle.TryOpenExisting(PendingUpdateInstaller.ShowEventName, out EventWaitHandle? show))
             {
-                using (vote)
+                using (show)
                 {
-                    vote.Set();
+                    show.Set();
                 }
             }
             // Releasing the handle here, before Shutdown, leaves the name held only by the running
@@ -344,8 +344,8 @@ public partial class App : System.Windows.Application
     {
         // Both events auto-reset, so each Set wakes the wait exactly once, and repeated launches
         // while the window is busy collapse into one show.
-        EventWaitHandle show = new(false, EventResetMode.AutoReset, @"Local\CalleVia.Show");
-        EventWaitHandle exit = new(false, EventResetMode.AutoReset, @"Local\CalleVia.ExitForUpdate");
+        EventWaitHandle show = new(false, EventResetMode.AutoReset, PendingUpdateInstaller.ShowEventName);
+        EventWaitHandle exit = new(false, EventResetMode.AutoReset, PendingUpdateInstaller.ExitEventName);
         // The wait blocks forever, so it runs on a background thread that never delays exit; the
         // window is touched only through the dispatcher.
         new Thread(() =>

@@ -267,7 +267,7 @@ public partial class MainWindow : Window
         }
 
         var layout = CalleVia.Update.UpdateLayout.Default;
-        var launcher = Path.Combine(layout.InstallRoot, "CalleVia.Launcher.exe");
+        var launcher = Path.Combine(layout.InstallRoot, CalleVia.Update.LauncherRefresher.LauncherFile);
         if (!File.Exists(launcher))
         {
             return false;

@@ -444,7 +444,7 @@ public sealed class ScheduleLibraryViewModel : ViewModelBase
         var gap = AdDistribution.Gap(windowMinutes, total);
         // When Gap has no value, the cadence falls back to 60 minutes. Otherwise it is truncated
         // and held to at least 1, so a gap of 0.6 becomes 1.
-        return gap is null ? 60 : Math.Max(1, (int)gap.Value);
+        return gap is null ? ScheduleTemplates.AdsFallbackIntervalMinutes : Math.Max(1, (int)gap.Value);
     }
 
     /// <summary>The open runs of the current form.</summary>
@@ -487,7 +487,7 @@ public sealed class ScheduleLibraryViewModel : ViewModelBase
     /// <summary>
     /// A phrase with no DailyPlays counts as 3 plays a day, both in the totals and in the plan.
     /// </summary>
-    private static AdEntry ToAdEntry(Phrase phrase) => new(phrase.Id, phrase.DailyPlays ?? 3);
+    private static AdEntry ToAdEntry(Phrase phrase) => new(phrase.Id, phrase.DailyPlays ?? AdDistribution.DefaultDailyPlays);
 
     private void UpdateAdsSummary()
     {
