@@ -1,6 +1,6 @@
 namespace CalleVia.Core;
 
-/// <summary>Âncora: nivela exclusivamente fora dos turnos; retenções apenas se acumulam.</summary>
+/// <summary>Roda o nivelador em segundo plano, parado durante as locuções; as pausas se somam.</summary>
 public sealed class MusicLevelerService : IMusicLeveler, IAsyncDisposable
 {
     static readonly TimeSpan Interval = TimeSpan.FromMilliseconds(100);

@@ -474,7 +474,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         {
             await History.RefreshAsync();
 
-            // Any result other than Completed shows the item's error text.
+            // Any result other than Success shows the item's error text.
             StatusText = item.Result == PlaybackResult.Success
                 ? $"Locução “{item.PhraseTitle}” concluída; volume restaurado."
                 : $"Locução “{item.PhraseTitle}”: {item.Error}";
