@@ -1,6 +1,4 @@
 using System.Text.Json;
-using System.Windows.Controls;
-using System.Windows.Markup;
 using CalleVia.Accounts;
 
 namespace CalleVia.UI;
